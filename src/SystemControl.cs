@@ -77,7 +77,6 @@ namespace WatchDogService
             MSInfoManager.Initialize();
             
             niwPipe.OnReceive += niwPipe_OnReceive;
-            niwPipe.OnReceive += niwPipe_OnReceive;
 
             // Storage 에 Heartbeat 체크 작업 시작
             try
@@ -351,6 +350,7 @@ namespace WatchDogService
                                 break;
                             case 1069: // LocalSystem 계정으로 로그온할 수 없습니다
                                 Diagnostics.LogOnUtil.CheckServiceLogonUser(StorageServiceName);
+                                Diagnostics.LogOnUtil.CheckServiceReinstall(StorageServiceName);
                                 break;
                             case 1053:
                                 break;
@@ -406,23 +406,23 @@ namespace WatchDogService
                         NVRUtil.OutputDebugString("Skip to refresh NicInfo.ini - HA configuration is exist and NICInfo.ini file is exist");
                     }
                 }
-                else
+                else if (chkCode != SERVICE_CHECK_RESULT.NORMAL)
                 {
                     // Service 가 멈춘 것임. Service 가 멈추면 노티받을 수 없으므로 재시작이 필요함.
 
-                    if (chkCode == SERVICE_CHECK_RESULT.NO_HEARTBEAT_FROM_MASTER_SERVICE)
+                    if ((chkCode & SERVICE_CHECK_RESULT.NO_HEARTBEAT_FROM_MASTER_SERVICE) != 0)
                     {
                         isAbnormal = true;
                         NVRUtil.OutputDebugString(TRACE_ERROR, this, "[Restart Recording Server Service : No Heartbeat from Master Service]");
                         Win32Service.StopWin32Service(MasterServiceName);
                     }
-                    if (chkCode == SERVICE_CHECK_RESULT.NO_HEARTBEAT_FROM_STORAGE_SERVICE)
+                    if ((chkCode & SERVICE_CHECK_RESULT.NO_HEARTBEAT_FROM_STORAGE_SERVICE) != 0)
                     {
                         isAbnormal = true;
                         NVRUtil.OutputDebugString(TRACE_ERROR, this, "[Restart Recording Server Service : No Heartbeat from Storage Service]");
                         Win32Service.StopWin32Service(StorageServiceName);
                     }
-                    if (chkCode == SERVICE_CHECK_RESULT.NO_HEARTBEAT_FROM_RECORD_SERVICE)
+                    if ((chkCode & SERVICE_CHECK_RESULT.NO_HEARTBEAT_FROM_RECORD_SERVICE) != 0)
                     {
                         isAbnormal = true;
                         NVRUtil.OutputDebugString(TRACE_ERROR, this, "[Restart Recording Server Service : No Heartbeat from Record Service]");
@@ -432,11 +432,11 @@ namespace WatchDogService
                     // Service 간 관계를 다시 연결해줘야 하기 때문에 Service 를 모두 종료 시켰다가 다시 재시작.
                     Thread.Sleep(5 * 1000);
                     niwStatus = new NiwStatus();
-                    if (chkCode == SERVICE_CHECK_RESULT.NO_HEARTBEAT_FROM_STORAGE_SERVICE)
+                    if ((chkCode & SERVICE_CHECK_RESULT.NO_HEARTBEAT_FROM_STORAGE_SERVICE) != 0)
                         Win32Service.StartWin32Service(StorageServiceName);
-                    if (chkCode == SERVICE_CHECK_RESULT.NO_HEARTBEAT_FROM_MASTER_SERVICE)
+                    if ((chkCode & SERVICE_CHECK_RESULT.NO_HEARTBEAT_FROM_MASTER_SERVICE) != 0)
                         Win32Service.StartWin32Service(MasterServiceName);
-                    if (chkCode == SERVICE_CHECK_RESULT.NO_HEARTBEAT_FROM_RECORD_SERVICE)
+                    if ((chkCode & SERVICE_CHECK_RESULT.NO_HEARTBEAT_FROM_RECORD_SERVICE) != 0)
                         Win32Service.StartWin32Service(RecordServiceName);
                 }
             }

@@ -9,7 +9,7 @@ using System.IO;
 
 namespace WatchDogService.Diagnostics
 {
-    public static class LogOnUtil
+    public static partial class LogOnUtil
     {
         public static bool CheckServiceLogonUser(string strServiceName)
         {

@@ -4,9 +4,9 @@ using MSLib.MSInfo;
 
 namespace WatchDogService.Diagnostics
 {
-    class LogOnUtil
+    public static partial class LogOnUtil
     {
-        public static void CheckServiceLogonUser(string sServiceName)
+        public static void CheckServiceReinstall(string sServiceName)
         {
             ServiceController sc = new ServiceController(sServiceName);
             if (sc.ServiceName == "Recording Server Storage")
