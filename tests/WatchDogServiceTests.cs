@@ -49,4 +49,62 @@ public class WatchDogServiceTests
         Assert.Equal(0, install.ExitCode);
         Assert.Contains("OnCommitted", output);
     }
+
+    [Fact]
+    public void StoppedServiceIsStartedAgain()
+    {
+        using (var watchdog = new Watchdog())
+        {
+            int record = watchdog.WaitForPid(Record);
+            Watchdog.Run("kill", "-KILL " + record);
+            Assert.NotEqual(record, watchdog.WaitForPid(Record));
+        }
+    }
+
+    [Fact]
+    public void StartErrorsEndTheProgramThatDoesNotComeUpAndAskForARebootWhenStorageIsNotInstalled()
+    {
+        using (var watchdog = new Watchdog(w => w.Edit(WindowsIni, "RSRecordService.exe|", "Broken.exe|")
+            .Edit(WindowsIni, "Recording Server Storage=", "Removed Storage=").Edit(MediaServerIni, "PendingTime=300000", "PendingTime=1000")))
+        {
+            watchdog.Write("Bin/Service/Broken.exe", "not a program");
+            watchdog.StartProgram(Record);
+            int record = watchdog.WaitForPid(Record);
+            Assert.True(Watchdog.Until(() => watchdog.Read("Log/ServiceExecutor.log").Contains("command /Popup:Reboot")));
+            Assert.Empty(watchdog.Pids(Record));
+            Assert.Contains("RecordService Can't start - ErrCode.-4", watchdog.Read(Log));
+            Assert.Equal(2, watchdog.Count(Log, "StorageService Can't start - ErrCode.-1"));
+        }
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void StorageLogonFailureTakesTheStoredAdministratorElseLocalSystem(bool storedUser)
+    {
+        using (var watchdog = new Watchdog(w => w.Edit(WindowsIni, "RSStorageService.exe|LocalSystem|", "RSStorageService.exe|bob|old")
+            .Edit(WindowsIni, "[Accounts]", "[Accounts]\nbob=secret|Administrators|")))
+        {
+            if (storedUser)
+                watchdog.Write("system/RS1.mdb", "[WindowsLogonInfo]\nUserName=bob\nPassword=secret\n");
+            watchdog.WaitForPid(Storage);
+            string windows = watchdog.Read(WindowsIni);
+            Assert.Contains(storedUser ? "RSStorageService.exe|bob|secret" : "RSStorageService.exe|LocalSystem|", windows);
+            Assert.Equal(storedUser, windows.Contains("bob=secret|Administrators| SeServiceLogonRight"));
+        }
+    }
+
+    [Fact]
+    public void StorageThatStopsAnsweringIsEndedAfterMoreThanThreeFailedChecksAndStartedAgain()
+    {
+        using (var watchdog = new Watchdog(w => w.Edit(MediaServerIni, "HeartBeatTime=180000", "HeartBeatTime=1000")))
+        {
+            int storage = watchdog.WaitForPid(Storage);
+            Assert.True(Watchdog.Until(() => watchdog.Read(Log).Contains("StrgServerCheck Result : True")));
+            int answered = watchdog.Read(Log).Length;
+            Watchdog.Run("kill", "-STOP " + storage);
+            Assert.True(Watchdog.Until(() => watchdog.Pids(Storage).Any(pid => pid != storage), 300));
+            Assert.Matches("False ErrCnt:0(.|\n)*False ErrCnt:3\n.*KillWin32Process RSStorageService", watchdog.Read(Log).Substring(answered));
+        }
+    }
 }

@@ -165,7 +165,14 @@ namespace MSLib.Control.Service
                 if (account == null || account[0] != entry[2] || !account[2].Contains("SeServiceLogonRight"))
                     return 1069;
             }
-            Process.Start(ProgramPath(entry[0]));
+            try
+            {
+                Process.Start(ProgramPath(entry[0]));
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // a program that can't run does not come up
+            }
             for (int i = 0; i < 20; i++)
             {
                 if (Processes(entry[0]).Length > 0)
