@@ -57,7 +57,7 @@ public class WatchDogServiceTests
         {
             int record = watchdog.WaitForPid(Record);
             Watchdog.Run("kill", "-KILL " + record);
-            Assert.NotEqual(record, watchdog.WaitForPid(Record));
+            watchdog.WaitForPid(Record, record);
         }
     }
 
@@ -105,6 +105,73 @@ public class WatchDogServiceTests
             Watchdog.Run("kill", "-STOP " + storage);
             Assert.True(Watchdog.Until(() => watchdog.Pids(Storage).Any(pid => pid != storage), 300));
             Assert.Matches("False ErrCnt:0(.|\n)*False ErrCnt:3\n.*KillWin32Process RSStorageService", watchdog.Read(Log).Substring(answered));
+        }
+    }
+
+    [Fact]
+    public void RestartRequestsRestartAllServicesOnceAndEndRecord()
+    {
+        using (var watchdog = new Watchdog())
+        {
+            int master = watchdog.WaitForPid(Master), storage = watchdog.WaitForPid(Storage), record = watchdog.WaitForPid(Record);
+            Watchdog.Send(new MasterHeartBeatUnit { time = ExternClass.GetTickCount(), DoRestartAllService = true });
+            record = watchdog.WaitForPid(Record, record);
+            watchdog.WaitForPid(Master, master);
+            watchdog.WaitForPid(Storage, storage);
+            int ticks = watchdog.Count(Log, "Do Processing");
+            Assert.True(Watchdog.Until(() => watchdog.Count(Log, "Do Processing") > ticks));
+            Assert.Equal(1, watchdog.Count(Log, "Restart All Services"));
+
+            Watchdog.Send(new StorageHeartBeatUnit { time = ExternClass.GetTickCount(), DoRestartRecord = true });
+            watchdog.WaitForPid(Record, record);
+        }
+    }
+
+    [Fact]
+    public void ServicesWhoseHeartbeatsStopAreRestarted()
+    {
+        using (var watchdog = new Watchdog())
+        {
+            int master = watchdog.WaitForPid(Master), record = watchdog.WaitForPid(Record);
+            Watchdog.Run("kill", "-STOP " + master + " " + record);
+            Thread.Sleep(1000); // lets a heartbeat that was on its way arrive first
+            Watchdog.Send(new MasterHeartBeatUnit { time = ExternClass.GetTickCount() - 6 * 60 * 1000 });
+            Watchdog.Send(new RecordHeartBeatUnit { time = ExternClass.GetTickCount() - 6 * 60 * 1000 });
+            watchdog.WaitForPid(Master, master);
+            record = watchdog.WaitForPid(Record, record);
+
+            // a heartbeat that goes stale only later, over several normal ticks, is still noticed
+            Watchdog.Run("kill", "-STOP " + record);
+            Thread.Sleep(1000);
+            Watchdog.Send(new RecordHeartBeatUnit { time = ExternClass.GetTickCount() - 110 * 1000 });
+            watchdog.WaitForPid(Record, record);
+        }
+    }
+
+    [Fact]
+    public void LicenceFlagStopsTheStatusChecks()
+    {
+        // touch, as Mono's file calls under MONO_IOMAP would make a folder "c:"; Mono parses arguments as a shell does
+        using (var watchdog = new Watchdog(w => Watchdog.Run("touch", w.Root + "/c:\\\\licencing_inactivated.log")))
+        {
+            int record = watchdog.WaitForPid(Record);
+            Watchdog.Run("kill", "-STOP " + record);
+            Watchdog.Send(new RecordHeartBeatUnit { time = ExternClass.GetTickCount() - 6 * 60 * 1000 });
+            Assert.True(Watchdog.Until(() => watchdog.Count(Log, "[Recording Server Service Licensing : Inactivated]") >= 3));
+            Assert.Equal(new[] { record }, watchdog.Pids(Record));
+        }
+    }
+
+    [Theory]
+    [InlineData("Y")]
+    [InlineData("N")]
+    public void AbnormalTicksAreReportedToTheHAManagerInHAMode(string ha)
+    {
+        using (var watchdog = new Watchdog(w => w.Edit(MediaServerIni, "HA=N", "HA=" + ha).Edit(WindowsIni, "Recording Server Record=", "Removed Record=")))
+        {
+            watchdog.StartProgram("HAManager.exe");
+            Assert.True(Watchdog.Until(() => watchdog.Read("Log/HAManager.log").Contains("command TYPE_IS_ABNORMAL") || watchdog.Count(Log, "Do Processing") > 6));
+            Assert.Equal(ha == "Y", watchdog.Read("Log/HAManager.log").Contains("command TYPE_IS_ABNORMAL"));
         }
     }
 }

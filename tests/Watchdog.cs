@@ -92,10 +92,12 @@ sealed class Watchdog : IDisposable
         return ProcessesWith(Root + "/Bin/Service/" + program);
     }
 
-    public int WaitForPid(string program)
+    // The one process of the program, once it is another than the one given.
+    public int WaitForPid(string program, int other = 0)
     {
-        Assert.True(Until(() => Pids(program).Length == 1));
-        return Pids(program)[0];
+        int[] pids = null;
+        Assert.True(Until(() => (pids = Pids(program)).Length == 1 && pids[0] != other));
+        return pids[0];
     }
 
     public void StartProgram(string program)
