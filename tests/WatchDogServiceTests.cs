@@ -174,4 +174,69 @@ public class WatchDogServiceTests
             Assert.Equal(ha == "Y", watchdog.Read("Log/HAManager.log").Contains("command TYPE_IS_ABNORMAL"));
         }
     }
+
+    // A veth pair with an address from a documentation range; it carries no traffic.
+    static void AddVeth()
+    {
+        foreach (string command in new[] { "link add veth7 type veth peer name veth8", "addr add 198.51.100.7/24 dev veth7", "link set veth7 up", "link set veth8 up" })
+            Watchdog.Run("ip", command);
+    }
+
+    [Theory]
+    [InlineData("N")]
+    [InlineData("Y")]
+    public void NicChangeRewritesNicInfoUnlessHAKeepsIt(string ha)
+    {
+        using (var watchdog = new Watchdog(w => w.Edit(MediaServerIni, "HA=N", "HA=" + ha).Edit(MediaServerIni, "IP1=0.0.0.0", "IP1=192.0.2.99")))
+        {
+            Assert.True(Watchdog.Until(() => watchdog.Count(Log, "Do Processing") > 1));
+            string before = watchdog.Read("Config/NicInfo.ini");
+            AddVeth();
+            try
+            {
+                Assert.True(Watchdog.Until(() => watchdog.Read(Log).Contains("Changed NIC") && (ha == "Y" || watchdog.Read("Config/NicInfo.ini") != before)));
+                string[] nics = watchdog.Read("Config/NicInfo.ini").Trim().Split('\n');
+                if (ha == "Y")
+                {
+                    Assert.True(Watchdog.Until(() => watchdog.Read(Log).Contains("Skip to refresh NicInfo.ini")));
+                    Assert.Equal(before, watchdog.Read("Config/NicInfo.ini"));
+                }
+                else
+                {
+                    Assert.Equal(before.Trim().Split('\n').Length + 1, nics.Length);
+                    Assert.Contains(nics, line => line.Contains("|veth7|"));
+                    Assert.Equal("192.0.2.99", nics.Last().Split('|')[3]);
+                }
+            }
+            finally
+            {
+                Watchdog.Run("ip", "link del veth7");
+            }
+        }
+    }
+
+    [Fact]
+    public void LinkAvailabilityIsWrittenToTheEventLog()
+    {
+        using (var watchdog = new Watchdog())
+        {
+            Assert.True(Watchdog.Until(() => watchdog.Count(Log, "Do Processing") > 0));
+            AddVeth();
+            try
+            {
+                // Mono reports a link change that comes in one batch with address changes as an address change only
+                Assert.True(Watchdog.Until(() =>
+                {
+                    Watchdog.Run("ip", "link set veth8 down");
+                    Watchdog.Run("ip", "link set veth8 up");
+                    return Directory.Exists(watchdog.Root + "/EventLog/Application") && Directory.GetFiles(watchdog.Root + "/EventLog/Application", "*.log").Select(File.ReadAllText)
+                        .Any(entry => entry.Contains("InstanceID: 1001") && entry.Contains("SYSTEM_NETWORK_CONNECTED_LAN_CABLE"));
+                }, 30));
+            }
+            finally
+            {
+                Watchdog.Run("ip", "link del veth7");
+            }
+        }
+    }
 }
