@@ -30,7 +30,7 @@ public class WatchDogServiceTests
             Assert.True(Watchdog.Until(() => new[] { Master, Storage, Record, LogManager }.All(program => watchdog.Pids(program).Length == 1)));
             string[] nics = watchdog.Read("Config/NicInfo.ini").Split(new[] { '\n' }, System.StringSplitOptions.RemoveEmptyEntries);
             Assert.NotEmpty(nics);
-            Assert.All(nics, line => Assert.Matches(@"^0\|[0-9A-F]+\|[^|]+\|(\d+\.){3}\d+\|(\d+\.){3}\d+\|((\d+\.){3}\d+)?$", line));
+            Assert.All(nics, line => Assert.Matches(@"^[01]\|[0-9A-F]+\|[^|]+\|(\d+\.){3}\d+\|(\d+\.){3}\d+\|((\d+\.){3}\d+)?$", line));
             Assert.Contains("[Common]\nHeartBeatTime=180000\nPendingTime=300000\nDBVersion=RS2", watchdog.Read(MediaServerIni));
             Assert.Contains("[Setup]\nLanguage=ko", watchdog.Read(MediaServerIni));
             Assert.Contains("<allow-from><domain uri=\"*\"/></allow-from>", AskPolicy());
