@@ -19,8 +19,7 @@ namespace CommonUtil
     {
         internal static string[] Account(string user)
         {
-            string value = Ini.Read(Win32Service.WindowsIni, "Accounts", user);
-            return value.Length == 0 ? null : (value + "||").Split('|');
+            return Ini.Fields(Win32Service.WindowsIni, "Accounts", user);
         }
 
         public static WindowsImpersonationContext LogonUser(string user, string password)

@@ -38,6 +38,13 @@ namespace Replacements
             return Section(path, section).TryGetValue(key, out value) ? value : "";
         }
 
+        // A value of '|'-separated fields, padded with two empty ones; null when the key is absent.
+        public static string[] Fields(string path, string section, string key)
+        {
+            string value = Read(path, section, key);
+            return value.Length == 0 ? null : (value + "||").Split('|');
+        }
+
         public static void Write(string path, string section, string key, string value)
         {
             var lines = new List<string>(File.Exists(path) ? File.ReadAllLines(path) : new string[0]);

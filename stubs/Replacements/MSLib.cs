@@ -113,8 +113,7 @@ namespace MSLib.Control.Service
 
         internal static string[] Entry(string serviceName)
         {
-            string value = Ini.Read(WindowsIni, "Services", serviceName);
-            return value.Length == 0 ? null : (value + "||").Split('|');
+            return Ini.Fields(WindowsIni, "Services", serviceName);
         }
 
         static string ProgramPath(string program)

@@ -60,8 +60,7 @@ namespace ServerCheck
             {
                 using (var client = new TcpClient())
                 {
-                    int port = int.Parse(MSInfoManager.IniReadValue(MSInfoManager.CommonSession, "StoragePort"));
-                    if (!client.ConnectAsync(IPAddress.Loopback, port).Wait(m_connectTimeout))
+                    if (!client.ConnectAsync(IPAddress.Loopback, PortCheck.StoragePort).Wait(m_connectTimeout))
                         return false;
                     client.ReceiveTimeout = m_receiveTimeout;
                     return client.GetStream().Read(new byte[1], 0, 1) == 1;
@@ -76,12 +75,17 @@ namespace ServerCheck
 
     public static class PortCheck
     {
+        internal static int StoragePort
+        {
+            get { return int.Parse(MSInfoManager.IniReadValue(MSInfoManager.CommonSession, "StoragePort")); }
+        }
+
         // False when the Storage port is already held.
         public static bool CheckServicePort()
         {
             try
             {
-                var listener = new TcpListener(IPAddress.Loopback, int.Parse(MSInfoManager.IniReadValue(MSInfoManager.CommonSession, "StoragePort")));
+                var listener = new TcpListener(IPAddress.Loopback, StoragePort);
                 listener.Start();
                 listener.Stop();
                 return true;
