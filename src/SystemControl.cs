@@ -442,11 +442,11 @@ namespace WatchDogService
             }
             catch (Exception e)
             {
-                Debug.WriteLine(e);
+                NVRUtil.OutputDebugString(TRACE_ERROR, this, e.ToString());
             }
             finally
             {
-                if (errCount < 3 && installErrCount == 0)
+                if (errCount == 0 && installErrCount == 0)
                     m_hWatchdogTimer.Change(5 * 1000, 5 * 1000);
                 OnTimerLock = false;
 
@@ -639,8 +639,9 @@ namespace WatchDogService
 
                     newsock.Close();
                 }
-                catch
+                catch (Exception e)
                 {
+                    NVRUtil.OutputDebugString(TRACE_ERROR, this, "[Fail] Send " + strCmd + " To ServiceExecutor : " + e.Message);
                     if (newsock != null) newsock.Close();
                     newsock = null;
                     return;
