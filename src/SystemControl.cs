@@ -304,7 +304,7 @@ namespace WatchDogService
                                 if (this.errCount >= 1)
                                 {
                                     m_hWatchdogTimer.Change(Timeout.Infinite, Timeout.Infinite);
-                                    SendMessageToServiceExecutor(string.Format("/Popup:Reboot"));
+                                    SendMessageToServiceExecutor("/Popup:Reboot");
                                     return;
                                 }
                                 else
@@ -331,7 +331,7 @@ namespace WatchDogService
                                 if (this.installErrCount >= 1)
                                 {
                                     m_hWatchdogTimer.Change(Timeout.Infinite, Timeout.Infinite);
-                                    SendMessageToServiceExecutor(string.Format("/Popup:Reboot"));
+                                    SendMessageToServiceExecutor("/Popup:Reboot");
                                 }
                                 else
                                 {
@@ -593,12 +593,12 @@ namespace WatchDogService
 
             if (e.IsAvailable)
             {
-                NVRUtil.OutputDebugString(string.Format("####NetworkChange_NetworkAvailabilityChanged - Network connect"));
+                NVRUtil.OutputDebugString("####NetworkChange_NetworkAvailabilityChanged - Network connect");
                 Utility.WriteWindowEventLog(EVENT_ID_MEDIA_SERVER.SYSTEM_NETWORK_CONNECTED_LAN_CABLE);
             }
             else
             {
-                NVRUtil.OutputDebugString(string.Format("####NetworkChange_NetworkAvailabilityChanged - Network disconnect"));
+                NVRUtil.OutputDebugString("####NetworkChange_NetworkAvailabilityChanged - Network disconnect");
                 Utility.WriteWindowEventLog(EVENT_ID_MEDIA_SERVER.SYSTEM_NETWORK_DISCONNECTED_LAN_CABLE);
             }
         }
@@ -611,16 +611,9 @@ namespace WatchDogService
                 IntPtr hHandle = ExternClass.FindWindow(null, "ServiceExecutor");
                 if (hHandle == IntPtr.Zero)
                 {
-                    String strPath = "";
-                    String strFilePath = "";
-                    String strNewFileName = "";
-
-                    strPath = MSInfoManager.Path;
-                    strFilePath = strPath + "Bin\\Service\\ServiceExecutor.exe";
-
-                    strNewFileName = strFilePath;
+                    string strFilePath = MSInfoManager.Path + "Bin\\Service\\ServiceExecutor.exe";
                     ApplicationLoader.PROCESS_INFORMATION pi;
-                    ApplicationLoader.StartProcessAndBypassUAC(strNewFileName, out pi);
+                    ApplicationLoader.StartProcessAndBypassUAC(strFilePath, out pi);
                 }
 
                 IPEndPoint IP = null;
@@ -687,7 +680,6 @@ namespace WatchDogService
             string strIpAddress = "";
             string strMacAddress = "";
             NetworkInterface[] aNics = NetworkInterface.GetAllNetworkInterfaces();
-            IPAddress ip;
 
             foreach (NetworkInterface item in aNics)
             {
@@ -698,8 +690,7 @@ namespace WatchDogService
                     {   
                         strMacAddress = item.GetPhysicalAddress().ToString();
                         strIpAddress = ipAddr.Address.ToString();
-                        IPAddress.TryParse(strIpAddress, out ip);
-                        if (strIpAddress != "0.0.0.0" && strMacAddress != "" && ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
+                        if (strIpAddress != "0.0.0.0" && strMacAddress != "" && ipAddr.Address.AddressFamily == AddressFamily.InterNetwork)
                         {
                             lstNic.Add(strIpAddress);
                         }
