@@ -119,7 +119,7 @@ namespace WatchDogService
 			if(e.ResponseCode == false)
 			{
 				m_nStrgServerCheckerErrCount++;
-				if(m_nStrgServerCheckerErrCount >3)
+				if(m_nStrgServerCheckerErrCount > MAX_RETRY_COUNT)
 				{
 					m_nStrgServerCheckerErrCount = 0;
 					NVRUtil.OutputDebugString(TRACE_ERROR, this, "[Fail] StrgServerCheck HeartBeat TimeOut : KillWin32Process RSStorageService");
